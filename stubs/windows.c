@@ -67,7 +67,7 @@ typedef struct {
     HANDLE input, output, error;
 } STARTUPINFOW;
 
-/* What Update­ProcThreadAttribute was given: pointers into the caller's pinned arrays. */
+/* What UpdateProcThreadAttribute was given: pointers into the caller's pinned arrays. */
 struct attributes {
     HANDLE *jobs, *handles;
     size_t jobCount, handleCount;
