@@ -440,9 +440,9 @@ namespace SpareMesh.Terminal {
             var original = GetStdHandle(identifier);
             if (original != IntPtr.Zero && original != new IntPtr(-1))
                 return Duplicate(original);
-            using (var null_device = CreateFileW("NUL", nullAccess, 3, IntPtr.Zero, 3, 0, IntPtr.Zero)) {
-                if (null_device.IsInvalid) throw new Win32Exception(Marshal.GetLastWin32Error());
-                return Duplicate(null_device.DangerousGetHandle());
+            using (var nullDevice = CreateFileW("NUL", nullAccess, 3, IntPtr.Zero, 3, 0, IntPtr.Zero)) {
+                if (nullDevice.IsInvalid) throw new Win32Exception(Marshal.GetLastWin32Error());
+                return Duplicate(nullDevice.DangerousGetHandle());
             }
         }
 
