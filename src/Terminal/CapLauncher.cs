@@ -328,7 +328,7 @@ namespace SpareMesh.Terminal {
                 // The job reports its CPU rate in hundredths of a percent, so 20% must read back
                 // as 2000.
                 if (!job.Contains(child.Process) ||
-                    job.ReadCpuRate() != (long)cpuPercent * 100)
+                    job.ReadCpuRate() != cpuPercent * 100)
                     throw new InvalidOperationException();
                 if (memoryCapMiB.HasValue && !job.ConfirmsMemoryCap(memoryCapMiB.Value))
                     throw new InvalidOperationException();
@@ -358,7 +358,7 @@ namespace SpareMesh.Terminal {
                     // Elapsed ticks are compared with 8 * Frequency. With a frequency of
                     // 10,000,000 that is 80,000,000 ticks.
                     if (cancelled != 0 &&
-                        Stopwatch.GetTimestamp() - cancelled >= (long)StopGraceSeconds * Stopwatch.Frequency)
+                        Stopwatch.GetTimestamp() - cancelled >= StopGraceSeconds * Stopwatch.Frequency)
                         return Interrupted;
                 }
             }
